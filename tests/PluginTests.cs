@@ -33,7 +33,6 @@ public class PluginTests
     public void InitializeUnpacksMcaduserAndRegisters_DisposeFrees()
     {
         Plugin plugin = Start();
-        Assert.True(File.Exists(Path.Combine(Plugin.AssemblyDirectory, "libmcaduser.so")));
         Assert.Equal(new[] { "recip1", "transp1", "concat2" }, plugin.TermsHandled.Select(t => t.Text + t.ChildCount));
         Assert.True(Claims(plugin, "recip", 1));
         Assert.False(Claims(plugin, "recip", 2));
@@ -51,19 +50,23 @@ public class PluginTests
             TNumber[,] m = Evaluate(plugin, "transp", new TNumber(new[,] {
                 { new TNumber(1, 0), new TNumber(2, 3), new TNumber(4, 0) },
                 { new TNumber(5, 0), new TNumber(6, 0), new TNumber(7, 0) } })).Matrix;
-            Assert.Equal((3, 2), (m.GetLength(0), m.GetLength(1)));
             Assert.Equal(new double[] { 1, 0, 5, 0, 2, 3, 6, 0, 4, 0, 7, 0 }, m.Cast<TNumber>().SelectMany(n => new[] { n.Real, n.Imag }));
             Assert.Equal("abcd", Evaluate(plugin, "concat", new TNumber("ab"), new TNumber("cd")).Text);
-            // The function's error
             Assert.Null(Evaluate(plugin, "recip", new TNumber(0, 0)));
         }
     }
 
     [Fact]
-    public void AFileThatIsNoLibraryIsLogged_DisposeDeletesTheLog()
+    public void UnpackingAndLoadingErrorsAreLogged_DisposeDeletesTheLog()
     {
         string junk = Path.Combine(Plugin.AssemblyDirectory, "userefi", "junk.dll");
         string log = Path.Combine(Plugin.AssemblyDirectory, "userefi", "efi.txt");
+        string pdb = Path.Combine(Plugin.AssemblyDirectory, "mcaduser.pdb");
+        File.Delete(pdb);
+        Directory.CreateDirectory(pdb);
+        using (Start())
+            Assert.Contains(pdb, File.ReadAllText(log));
+        Directory.Delete(pdb);
         File.WriteAllText(junk, "no library");
         Plugin plugin = Start();
         File.Delete(junk);

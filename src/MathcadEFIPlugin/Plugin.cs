@@ -70,19 +70,26 @@ namespace MathcadEFIPlugin
                             {
                                 int BytesRead = 2048;
                                 byte[] Data = new byte[2048];
-                                FileStream oFileStream = File.Create(EntryFileName);
-                                // Read returns 0 at the end of the entry, which ends the loop
-                                // after a final write of zero bytes.
-                                while (BytesRead > 0)
+                                using (FileStream oFileStream = File.Create(EntryFileName))
                                 {
-                                    BytesRead = (int)oZipInputStreamType.InvokeMember("Read", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, oZipInputStream, new object[] { Data, 0, Data.Length });
-                                    oFileStream.Write(Data, 0, BytesRead);
+                                    // Read returns 0 at the end of the entry, which ends the loop
+                                    // after a final write of zero bytes.
+                                    while (BytesRead > 0)
+                                    {
+                                        BytesRead = (int)oZipInputStreamType.InvokeMember("Read", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, oZipInputStream, new object[] { Data, 0, Data.Length });
+                                        oFileStream.Write(Data, 0, BytesRead);
+                                    }
                                 }
-                                oFileStream.Close();
                             }
                         }
                     }
-                    catch { }
+                    catch
+                    {
+                        // A part-written file would never be replaced.
+                        if (!IsDirectory)
+                            File.Delete(EntryFileName);
+                        throw;
+                    }
                 }
             }
 

@@ -98,7 +98,6 @@ namespace SMath.Math { public class Store { } }
 
 namespace SMath.Math.Numeric
 {
-    /// <summary>A complex scalar, a matrix of them, or a string.</summary>
     public class TNumber
     {
         public double Real, Imag;
